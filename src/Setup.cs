@@ -81,6 +81,11 @@ static class Setup
             DeleteFile(f + ":Zone.Identifier");
     }
 
+    static string ExePath(string dir)
+    {
+        return Path.Combine(dir, ExeName + ".exe");
+    }
+
     static string[] Shortcuts()
     {
         return new[]
@@ -96,7 +101,7 @@ static class Setup
         foreach (string path in Shortcuts())
         {
             dynamic link = shell.CreateShortcut(path);
-            link.TargetPath = Path.Combine(dir, ExeName + ".exe");
+            link.TargetPath = ExePath(dir);
             link.WorkingDirectory = dir;
             link.Save();
         }
@@ -105,7 +110,6 @@ static class Setup
     // The Apps & Features entry, as name/value pairs, for both registry routes.
     static string[][] UninstallValues(string dir)
     {
-        string exe = Path.Combine(dir, ExeName + ".exe");
         string[] links = Shortcuts();
         // No uninstaller ships, so cmd.exe removes the folder, the shortcuts and this entry; the music stays.
         string uninstall = "cmd.exe /c rd /s /q \"" + dir + "\" & del /q \"" + links[0] + "\" \"" + links[1] +
@@ -114,7 +118,7 @@ static class Setup
         {
             new[] { "DisplayName",     "Groove Pressing" },
             new[] { "DisplayVersion",  "1.9.1" },
-            new[] { "DisplayIcon",     exe },
+            new[] { "DisplayIcon",     ExePath(dir) },
             new[] { "InstallLocation", dir },
             new[] { "UninstallString", uninstall },
         };
@@ -140,7 +144,7 @@ static class Setup
 
     public static void Launch(string dir)
     {
-        var psi = new ProcessStartInfo(Path.Combine(dir, ExeName + ".exe"));
+        var psi = new ProcessStartInfo(ExePath(dir));
         psi.WorkingDirectory = dir;
         Process.Start(psi);
     }
