@@ -83,12 +83,12 @@ class SetupWizard : Form
             // A 55-pixel square keeps the anti-aliased edge inside the 56-pixel panel.
             Rectangle r = new Rectangle(0, 0, 55, 55);
             using (LinearGradientBrush br = new LinearGradientBrush(
-                       r, Color.FromArgb(242, 97, 127), Color.FromArgb(198, 44, 76), 55f))
-                                                              g.FillEllipse(br, r);
-            using (SolidBrush hole = new SolidBrush(Color.FromArgb(26, 7, 12)))
-                                                              g.FillEllipse(hole, 19, 19, 17, 17);
-            using (Pen ring = new Pen(Color.FromArgb(112, 243, 234, 237), 1.2f))
-                                                              g.DrawEllipse(ring, 23, 23, 9, 9);
+                       r, CACC, Color.FromArgb(198, 44, 76), 55f))
+                g.FillEllipse(br, r);
+            using (SolidBrush hole = new SolidBrush(CDARK))
+                g.FillEllipse(hole, 19, 19, 17, 17);
+            using (Pen ring = new Pen(Color.FromArgb(112, CINK), 1.2f))
+                g.DrawEllipse(ring, 23, 23, 9, 9);
         };
         Controls.Add(logo);
 
