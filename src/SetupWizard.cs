@@ -364,7 +364,7 @@ class SetupWizard : Form
         _lblPct.Text = "0%";
         _lblErr.Visible = false;
 
-        var worker = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
+        var worker = new System.Threading.Thread(() =>
         {
             try
             {
@@ -406,7 +406,7 @@ class SetupWizard : Form
                 try { BeginInvoke(new MethodInvoker(OnInstallDone)); }
                 catch { }
             }
-        }));
+        });
         // A background thread does not keep the process alive once the UI thread exits.
         worker.IsBackground = true;
         worker.Start();
